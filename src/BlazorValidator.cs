@@ -118,7 +118,7 @@ public class BlazorValidator<T> : ComponentBase, IDisposable
         // Crawl through the model to find the field referenced by this message.
         var props = propertyPath.Split('.');
         // Every segment except the last is followed. A missing property or a null value makes obj
-        // null for the rest of the walk.
+        // null for the rest of the walk, and the message then goes to the model itself.
         for (var i = 0; i < props.Length - 1; i++)
         {
             obj = obj?.GetType()
@@ -127,7 +127,9 @@ public class BlazorValidator<T> : ComponentBase, IDisposable
         }
 
         // Create a field identifier relative to the field model.
-        return new FieldIdentifier(obj!, props.Last());
+        return obj == null
+            ? new FieldIdentifier(editContext.Model, string.Empty)
+            : new FieldIdentifier(obj, props.Last());
     }
 
     public void Dispose()

@@ -56,15 +56,17 @@ public sealed class ValidationComponent<T> : ComponentBase, IDisposable
             for (var i = 0; i < props.Length - 1; i++)
             {
                 // Segments are read as public property names on the runtime type. An unknown name
-                // or a null value leaves obj null, and FieldIdentifier is then built from that
-                // null model.
+                // or a null value leaves obj null, and the message then goes to the root model
+                // with an empty field name.
                 obj = obj?.GetType()
                     .GetProperty(props[i])?
                     .GetValue(obj);
             }
 
             // Create a field identifier relative to the field model.
-            return new FieldIdentifier(obj!, props.Last());
+            return obj == null
+                ? new FieldIdentifier(EditContext.Model, string.Empty)
+                : new FieldIdentifier(obj, props.Last());
         });
 
     /// <summary>
