@@ -40,7 +40,7 @@ public sealed class ValidationComponent<T> : ComponentBase, IDisposable
     }
 
     private Func<string, FieldIdentifier> CreateDefaultPathToFieldIdentifier()
-        => new(propertyPath =>
+        => propertyPath =>
         {
             // A null or empty path maps to the root model with an empty field name, which is where
             // model-level messages are attached.
@@ -67,7 +67,7 @@ public sealed class ValidationComponent<T> : ComponentBase, IDisposable
             return obj == null
                 ? new FieldIdentifier(EditContext.Model, string.Empty)
                 : new FieldIdentifier(obj, props.Last());
-        });
+        };
 
     /// <summary>
     /// The store and handlers are created after the first render, so validation requested before
